@@ -660,12 +660,12 @@ namespace EposWebComms
                     int iH = StringToInt(szH);
                     int iM = StringToInt(szM);
 
+                    if (iH == 12) {
+                        iH = 0;
+                    }
+
                     if (szIndicator == "PM") {
                         iH += 12;
-
-                        if (iH >= 24) {
-                            iH = 0;
-                        }
                     }
 
                     try {
@@ -1901,7 +1901,10 @@ namespace EposWebComms
                                     }
                                 }
                             }
-                            break;
+                        }
+
+                        if (szKey == "Location") {
+                            objRet.RedirectUrl = szVal;
                         }
                     }
                 }

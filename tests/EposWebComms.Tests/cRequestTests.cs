@@ -32,5 +32,25 @@ namespace EposWebComms.Tests
                 Assert.Equal("ACME:Shop1:4", objSeen.m_objHeaders["X-Pos-Details"]);
             }
         }
+
+        [Theory]
+        [InlineData("301 Moved Permanently")]
+        [InlineData("302 Found")]
+        public void GetFollowsALocationAfterTheContentType(string szStatus)
+        {
+            using (cTestServer objServer = new cTestServer(r => r.m_szPath == "/after"
+                    ? cTestServer.Answer("200 OK", "moved here", "Content-Type: text/plain")
+                    : cTestServer.Answer(szStatus, "go on", "Content-Type: text/plain", "Location: http://" + r.m_objHeaders["Host"] + "/after"))) {
+                cWebRequest objWeb = new cWebRequest(string.Empty, "1.0");
+                objWeb.DisableRedirect = true;
+
+                cWebRequest.cWebRequestResult objRet = objWeb.DoGETRequest(objServer.Url + "before", null, string.Empty, string.Empty);
+
+                Assert.Equal(cWebRequest.cWebRequestResult.eNumErrorCodes.eNoError, objRet.m_eErrorCode);
+                Assert.Equal(HttpStatusCode.OK, objRet.m_iStatusCode);
+                Assert.Equal("moved here", objRet.m_szData);
+                Assert.Equal("/after", objServer.m_arrRequests[1].m_szPath);
+            }
+        }
     }
 }
