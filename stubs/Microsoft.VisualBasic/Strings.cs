@@ -9,10 +9,7 @@ namespace Microsoft.VisualBasic
     {
         public static string Mid(string str, int Start)
         {
-            if (str == null) {
-                return Mid(string.Empty, Start, 0);
-            }
-            return Mid(str, Start, str.Length);
+            return Mid(str, Start, str == null ? 0 : str.Length);
         }
 
         public static string Mid(string str, int Start, int Length)
