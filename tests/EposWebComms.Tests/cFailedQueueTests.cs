@@ -13,7 +13,7 @@ namespace EposWebComms.Tests
             return Directory.GetFiles(szAppPath, "FailedHttp\\*.txt");
         }
 
-        private static string NewAppPath()
+        public static string NewAppPath()
         {
             string szAppPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + "/";
             Directory.CreateDirectory(szAppPath);

@@ -50,8 +50,7 @@ namespace EposWebComms.Tests
 
             using (cTestServer objServer = new cTestServer(r => r.m_szPath == "/files/menu.bin"
                     ? cTestServer.Answer("200 OK", arrFile) : cTestServer.Answer("404 Not Found", "<body>no file</body>"))) {
-                string szDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + "/";
-                Directory.CreateDirectory(szDir);
+                string szDir = cFailedQueueTests.NewAppPath();
                 List<int> arrProgress = new List<int>();
                 cWebRequest objWeb = new cWebRequest(string.Empty, "1.0");
                 objWeb.OnProgress += iPos => arrProgress.Add(iPos);
