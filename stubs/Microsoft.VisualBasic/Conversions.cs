@@ -17,7 +17,7 @@ namespace Microsoft.VisualBasic.CompilerServices
             }
 
             if (!double.TryParse(Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out dRet)) {
-                throw new InvalidCastException("Conversion from string \"" + Value + "\" to type 'Double' is not valid.");
+                throw new InvalidCastException("\"" + Value + "\" is not a number.");
             }
             return dRet;
         }

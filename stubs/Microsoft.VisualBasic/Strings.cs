@@ -15,11 +15,11 @@ namespace Microsoft.VisualBasic
         public static string Mid(string str, int Start, int Length)
         {
             if (Start < 1) {
-                throw new ArgumentException("Argument 'Start' must be greater than zero.", "Start");
+                throw new ArgumentException("Start is below 1.", "Start");
             }
 
             if (Length < 0) {
-                throw new ArgumentException("Argument 'Length' must be greater or equal to zero.", "Length");
+                throw new ArgumentException("Length is below 0.", "Length");
             }
 
             if (str == null || Start > str.Length) {
