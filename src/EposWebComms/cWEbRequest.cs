@@ -73,7 +73,7 @@ namespace EposWebComms
 			cWebRequestResult objResult;
 			cGetDirectionsResult objRet = new cGetDirectionsResult();
 
-			string szURL = "http://maps.googleapis.com/maps/api/directions/xml?origin=" + szStart + "&destination=" + szEnd + "&sensor=false&units=imperial";
+			string szURL = "http://maps.googleapis.com/maps/api/directions/xml?origin=" + Uri.EscapeDataString(szStart) + "&destination=" + Uri.EscapeDataString(szEnd) + "&sensor=false&units=imperial";
 
 
 			objResult = DoGETRequest(szURL, null, string.Empty, string.Empty);
@@ -985,7 +985,7 @@ namespace EposWebComms
 					szLine = fs.ReadLine();
 
 					if (szLine != null) {
-						if (szLine.Length > 0) {
+						if (szLine.Length > 0 || objOutInfo.m_szDataToPostUsed.Length > 0) {
 
 							string[] szSplit = szLine.Split('\u0003');
 
@@ -1022,7 +1022,7 @@ namespace EposWebComms
 
 										break;
 									default:
-										objOutInfo.m_szDataToPostUsed = objOutInfo.m_szDataToPostUsed + szSplit[0];
+										objOutInfo.m_szDataToPostUsed = objOutInfo.m_szDataToPostUsed + (objOutInfo.m_szDataToPostUsed.Length > 0 ? Environment.NewLine : "") + szLine;
 
 										break;
 								}
@@ -1187,7 +1187,9 @@ namespace EposWebComms
 					
 					iPos = szNew.ToLower().IndexOf(szEnd);
 
-					szTest = Strings.Mid(szNew, 1, iPos);
+					if (iPos > -1) {
+						szTest = Strings.Mid(szNew, 1, iPos);
+					}
 				}
 
 				if (iPos == -1) {
@@ -1199,11 +1201,13 @@ namespace EposWebComms
                     iPos = szHTML.ToLower().IndexOf(szStartP);
 
 					if (iPos > -1) {
-                        string szNew = Strings.Mid(szHTML, iPos);
+                        string szNew = Strings.Mid(szHTML, iPos + szStartP.Length + 1);
 
                         iPos = szNew.ToLower().IndexOf(szEndP);
 
-						objRet.m_szError = Strings.Mid(szNew, 1, iPos - 1);
+						if (iPos > -1) {
+							objRet.m_szError = Strings.Mid(szNew, 1, iPos);
+						}
 
                     }
                 }
@@ -1543,6 +1547,7 @@ namespace EposWebComms
             }
 
             for (iX = 1; iX <= 5; iX++) {
+                objRet.m_eErrorCode = cWebRequestResult.eNumErrorCodes.eNoError;
 
                 InitWebRequest((szURL + szFileOnServer), string.Empty, string.Empty, null, null, "GET", ref objRet);
 
@@ -1657,23 +1662,30 @@ namespace EposWebComms
                         try {
                             iRead = dataStream.Read(output, 0, output.Length);
                             
-                        } catch(Exception) {
+                        } catch(Exception e) {
                             iRead = 0;
+                            objRet.m_eErrorCode = cWebRequestResult.eNumErrorCodes.eError;
+                            objRet.m_szError = e.Message;
                         }
 
                         while (iRead > 0) {
                             iTotalRead = iTotalRead + iRead;
 
-							UpdateProgressBar(ProgressBar, (int)Math.Round((double)((double)iTotalRead/(double)iCont) * 100));
+                            //no length (chunked) gives no progress
+                            if (iCont > 0) {
+								UpdateProgressBar(ProgressBar, (int)Math.Round((double)((double)iTotalRead/(double)iCont) * 100));
+                            }
   
 							AddToArray(output, ref objRet.m_arrBytes, iRead);
 
                             try {
                                 iRead = dataStream.Read(output, 0, output.Length);
 
-                            } catch(Exception) {
+                            } catch(Exception e) {
                                 iRead = 0;
                                 objRet.m_arrBytes = null;
+                                objRet.m_eErrorCode = cWebRequestResult.eNumErrorCodes.eError;
+                                objRet.m_szError = e.Message;
                             }
                         }
 
@@ -2029,6 +2041,7 @@ namespace EposWebComms
                 try {
                     objStream = new MemoryStream();
                     objStream.Write(objRequest.m_arrBytes, 0, objRequest.m_arrBytes.Length);
+                    objStream.Position = 0;
 
                 } catch(Exception) {
                     objStream = null;
@@ -2038,14 +2051,19 @@ namespace EposWebComms
                     try {
                         objRet.m_objImage = new Bitmap(objStream);
 
-                    } catch(Exception) {
+                    } catch(Exception e) {
                         objRet.m_objImage = null;
+                        objRet.m_bError = true;
+                        objRet.m_szError = e.Message;
                     }
                 } else {
                     objRet.m_objImage = null;
                 }
 
-                CloseMemoryStream(ref objStream);
+                //the bitmap reads its stream for as long as it lives
+                if (objRet.m_objImage == null) {
+                    CloseMemoryStream(ref objStream);
+                }
 
             } else {
                 objRet.m_bError = true;
@@ -2187,7 +2205,7 @@ namespace EposWebComms
             objRet.m_dSeconds = GetDuration(dtStart);
 
             if (objRet.m_szError != null && objRet.m_szError.Length > 0) {
-               int iPos = objRet.m_szError.IndexOf("<BODY>");
+               int iPos = objRet.m_szError.Replace("\n", "").Replace("\r", "").IndexOf("<BODY>");
 
 				if (iPos > -1) {
 					objRet.m_szError = objRet.m_szError.Replace("\n", "");
@@ -2196,7 +2214,9 @@ namespace EposWebComms
                         
                     iPos = sz2.IndexOf("</BODY>");
 
-					objRet.m_szError = Strings.Mid(sz2, 1, iPos - 1);
+					if (iPos > -1) {
+						objRet.m_szError = Strings.Mid(sz2, 1, iPos);
+					}
 				} 
             }
 

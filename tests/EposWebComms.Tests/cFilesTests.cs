@@ -48,7 +48,9 @@ namespace EposWebComms.Tests
             byte[] arrFile = new byte[20000];
             new Random(1).NextBytes(arrFile);
 
-            using (cTestServer objServer = new cTestServer(r => r.m_szPath == "/files/menu.bin"
+            int iTries = 0;
+
+            using (cTestServer objServer = new cTestServer(r => r.m_szPath == "/files/menu.bin" && iTries++ > 0
                     ? cTestServer.Answer("200 OK", arrFile) : cTestServer.Answer("404 Not Found", "<body>no file</body>"))) {
                 string szDir = cFailedQueueTests.NewAppPath();
                 List<int> arrProgress = new List<int>();

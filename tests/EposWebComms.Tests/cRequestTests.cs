@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -107,6 +108,27 @@ namespace EposWebComms.Tests
             cWebRequest.cWebRequestResult objDead = new cWebRequest(string.Empty, "1.0").DoPUTRequest(DeadUrl(), null, "x", "text/plain", string.Empty);
             Assert.Equal(cWebRequest.cWebRequestResult.eNumErrorCodes.eError, objDead.m_eErrorCode);
             Assert.NotEmpty(objDead.m_szError);
+        }
+
+        [Theory]
+        [InlineData("<html><p xmlns=\"\">Till failed</p></html>", "Till failed")]
+        [InlineData("<html><body>Till failed", "<html><body>Till failed")]
+        [InlineData("<html><p xmlns=\"\">Till failed", "<html><p xmlns=\"\">Till failed")]
+        public void ErrorPagesGiveTheirMessageOrTheWholePage(string szPage, string szError)
+        {
+            using (cTestServer objServer = new cTestServer(r => cTestServer.Answer("500 Internal Server Error", szPage, "Content-Type: text/html"))) {
+                Assert.Equal(szError, new cWebRequest(string.Empty, "1.0").DoGETRequest(objServer.Url, null, string.Empty, string.Empty).m_szError);
+            }
+        }
+
+        [Fact]
+        public void AConnectionDroppedInTheBodyGivesEError()
+        {
+            using (cTestServer objServer = new cTestServer(r => Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n100\r\npart of it"))) {
+                cWebRequest.cWebRequestResult objRet = new cWebRequest(string.Empty, "1.0").DoGETRequest(objServer.Url, null, string.Empty, string.Empty);
+                Assert.Equal(cWebRequest.cWebRequestResult.eNumErrorCodes.eError, objRet.m_eErrorCode);
+                Assert.NotEmpty(objRet.m_szError);
+            }
         }
 
         [Fact]

@@ -9,7 +9,8 @@ namespace EposWebComms.Tests
         public void SoapRequestsPostXmlAndReadTheAnswer()
         {
             using (cTestServer objServer = new cTestServer(r => r.m_szPath == "/bad"
-                    ? cTestServer.Answer("500 Internal Server Error", "<BODY>fault</BODY>")
+                    ? cTestServer.Answer("500 Internal Server Error", "<HTML>\r\n<BODY>fault</BODY></HTML>")
+                    : r.m_szPath == "/cut" ? cTestServer.Answer("500 Internal Server Error", "<BODY>fault")
                     : cTestServer.Answer("200 OK", "<Envelope><Body><Total>12.50</Total></Body></Envelope>", "Content-Type: text/xml; charset=utf-8"))) {
                 cWebRequest.cSoapRequest objSoap = new cWebRequest.cSoapRequest(string.Empty, 10, objServer.Url + "soap", "urn:GetTotal", "1.0");
                 objSoap.AddSoapXMLLine("<Envelope><Body>");
@@ -25,14 +26,15 @@ namespace EposWebComms.Tests
                 Assert.Equal("text/xml; charset=utf-8", objSeen.m_objHeaders["Content-Type"]);
                 Assert.Equal("urn:GetTotal", objSeen.m_objHeaders["SOAPAction"]);
 
-                Assert.True(new cWebRequest.cSoapRequest(string.Empty, 10, objServer.Url + "bad", "urn:GetTotal", "1.0").DoSoapRequest().m_bError);
+                Assert.Equal("fault", new cWebRequest.cSoapRequest(string.Empty, 10, objServer.Url + "bad", "urn:GetTotal", "1.0").DoSoapRequest().m_szError);
+                Assert.True(new cWebRequest.cSoapRequest(string.Empty, 10, objServer.Url + "cut", "urn:GetTotal", "1.0").DoSoapRequest().m_bError);
 
                 cWebRequest objWeb = new cWebRequest(string.Empty, "1.0");
                 cWebRequest.cWebRequestResult objAction = objWeb.SendSOAPAction(objServer.Url + "action", "table=4&covers=2");
 
                 Assert.Equal("12.50", objWeb.GetXMLValue(objAction.m_objXML, "Total"));
-                Assert.Equal("table=4&covers=2", objServer.m_arrRequests[2].m_szBody);
-                Assert.Equal("application/x-www-form-urlencoded", objServer.m_arrRequests[2].m_objHeaders["Content-Type"]);
+                Assert.Equal("table=4&covers=2", objServer.m_arrRequests[3].m_szBody);
+                Assert.Equal("application/x-www-form-urlencoded", objServer.m_arrRequests[3].m_objHeaders["Content-Type"]);
             }
         }
     }
