@@ -19,7 +19,7 @@ namespace EposWebComms
 
 		private delegate void DelegateUpdateProgressBar(System.Windows.Forms.ProgressBar objControl, int iVal);
 
-		private System.Windows.Forms.ProgressBar _ProgressBar;
+		private System.Windows.Forms.ProgressBar m_objProgressBar;
 		private Hashtable m_arrThreadRequests;
 		private int m_iTimeoutSeconds;
 		private string m_szUserAgent;
@@ -46,8 +46,8 @@ namespace EposWebComms
 
 		public System.Windows.Forms.ProgressBar ProgressBar
 		{
-			get { return _ProgressBar; }
-			set { _ProgressBar = value; }
+			get { return m_objProgressBar; }
+			set { m_objProgressBar = value; }
 		}
 
 		private static void CloseMemoryStream(ref MemoryStream ms)
@@ -100,9 +100,9 @@ namespace EposWebComms
                     {
 						foreach (XmlNode objInspectNodeParent in objInspectNodeDirections.ChildNodes)
                         {
-							string szLol = objInspectNodeParent.Name.ToLower() ?? "";
+							string szNodeName = objInspectNodeParent.Name.ToLower() ?? "";
 							
-							if (szLol == "status") {
+							if (szNodeName == "status") {
                                 objRet.Status = GetNodeVal(objInspectNodeParent, "value");
 							}
 							
@@ -2018,9 +2018,9 @@ namespace EposWebComms
             return objRet; 
         }
 
-        private double GetDuration(DateTime dttStartTime)
+        private double GetDuration(DateTime dtStartTime)
 		{
-			return System.Math.Round((DateTime.Now - dttStartTime).TotalSeconds, 2);
+			return System.Math.Round((DateTime.Now - dtStartTime).TotalSeconds, 2);
 		}
 
         public cGetImageResult GetImage(string sURL)
