@@ -100,7 +100,7 @@ namespace EposWebComms
                     {
 						foreach (XmlNode objInspectNodeParent in objInspectNodeDirections.ChildNodes)
                         {
-							string szNodeName = objInspectNodeParent.Name.ToLower() ?? "";
+							string szNodeName = objInspectNodeParent.Name.ToLower();
 							
 							if (szNodeName == "status") {
                                 objRet.Status = GetNodeVal(objInspectNodeParent, "value");
@@ -109,7 +109,7 @@ namespace EposWebComms
 							foreach (XmlNode objInspectNodeChild in objInspectNodeParent.ChildNodes) {
 								foreach (XmlNode objInspectNodeStep in objInspectNodeChild.ChildNodes) {
 								
-									switch (objInspectNodeStep.Name.ToLower() ?? "") {
+									switch (objInspectNodeStep.Name.ToLower()) {
 									
 										case "step":
 											objDirection = new cGetDirectionsResult.cDirectionResult();
@@ -991,7 +991,7 @@ namespace EposWebComms
 
                             try
                             {
-                                switch (szSplit[0] ?? "")
+                                switch (szSplit[0])
                                 {
 									case "TRYS":
 										iTrys = StringToInt(szSplit[1]);
@@ -1035,7 +1035,7 @@ namespace EposWebComms
 
 				CloseStreamReader(ref fs);
 
-                if ((objOutInfo.m_szMethodUsed ?? "") == "POST")
+                if (objOutInfo.m_szMethodUsed == "POST")
                 {
 					objWebRequestResult = DoPostRequest(objOutInfo.m_szURLUsed, objOutInfo.m_objHeaders, objOutInfo.m_szDataToPostUsed, objOutInfo.m_szContentTypeUsed, objOutInfo.m_szAccecptUsed);
 
@@ -1584,7 +1584,7 @@ namespace EposWebComms
                 }
 
                 if (dataStream != null) {
-					StreamToFile(dataStream, (int)iContentLength, szLocalPath + szToLocalFile, ref objRet);
+					StreamToFile(dataStream, iContentLength, szLocalPath + szToLocalFile, ref objRet);
                     CloseDataStream(ref dataStream);
                     CloseChannels(ref resp);
                 }
@@ -1673,7 +1673,7 @@ namespace EposWebComms
 
                             //no length (chunked) gives no progress
                             if (iCont > 0) {
-								UpdateProgressBar(ProgressBar, (int)Math.Round((double)((double)iTotalRead/(double)iCont) * 100));
+								UpdateProgressBar(ProgressBar, (int)Math.Round((double)iTotalRead / iCont * 100));
                             }
   
 							AddToArray(output, ref objRet.m_arrBytes, iRead);
@@ -1907,7 +1907,7 @@ namespace EposWebComms
                                     arrSplit = Strings.Trim(szTemp).Split('=');
 
                                     if (arrSplit != null && arrSplit.Length == 2) {
-                                        if ((arrSplit[0] ?? "") == "charset") {
+                                        if (arrSplit[0] == "charset") {
                                             objRet.m_szResponseContent = arrSplit[1];
                                         }
                                     }
@@ -2168,8 +2168,8 @@ namespace EposWebComms
 			if (objList != null) {
 				int iX;
 
-				for(iX = 0; iX <= (objList.Count - 1); iX++) {
-					szVal = ((XmlElement)objList.Item(iX)).InnerText;
+				for(iX = 0; iX < objList.Count; iX++) {
+					szVal = objList.Item(iX).InnerText;
 				}
 			}
 			
@@ -2238,9 +2238,9 @@ namespace EposWebComms
 					if (arrMain != null) {
 						lPos = arrMain.Length;
 					
-					    Array.Resize(ref arrMain, (int)(lPos + lBytesToAdd - 1 + 1));
+					    Array.Resize(ref arrMain, (int)(lPos + lBytesToAdd));
 					} else {
-						arrMain = new  byte[(int)(lBytesToAdd - 1 + 1)];
+						arrMain = new  byte[(int)lBytesToAdd];
 					}
 					Array.Copy(arrToAdd, 0, arrMain, lPos, lBytesToAdd);
 				}
@@ -2452,10 +2452,10 @@ namespace EposWebComms
                 if (iPosStart > -1) {
                     szTemp2 = string.Empty;
 
-                    for(iPos = iPosStart; iPos <= (szTemp.Length - 1); iPos++) {
+                    for(iPos = iPosStart; iPos < szTemp.Length; iPos++) {
                         szTemp2 = szTemp2 + szTemp[iPos];
 
-                        if (Conversions.ToString(szTemp[iPos]) == ">") {
+                        if (szTemp[iPos] == '>') {
                             break;
                         }
                     }
@@ -2652,7 +2652,7 @@ namespace EposWebComms
 			{
                 if (m_arrHeaders != null) {
                     foreach (cHeaderInfoRec objHeader in m_arrHeaders) {
-                        if ((objHeader.HeaderName.ToLower() ?? "") == (szName.ToLower() ?? "")) {
+                        if (objHeader.HeaderName.ToLower() == szName.ToLower()) {
 							return objHeader;
 						}
 					}

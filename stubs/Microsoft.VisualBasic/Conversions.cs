@@ -36,10 +36,5 @@ namespace Microsoft.VisualBasic.CompilerServices
             }
             return checked((long)Math.Round(ToDouble(Value)));
         }
-
-        public static string ToString(char Value)
-        {
-            return Value.ToString();
-        }
     }
 }
