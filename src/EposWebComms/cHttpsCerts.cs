@@ -93,9 +93,6 @@ namespace EposWebComms
             }
 
             string szTLS12 = Strings.Mid(szTLSBits, 1, 2);
-            string szTLS11 = Strings.Mid(szTLSBits, 3, 2);
-            string szTLS10 = Strings.Mid(szTLSBits, 5, 2);
-            string szSSL3 = Strings.Mid(szTLSBits, 7, 2);
             if (szTLS12 == "00")
             {
                 return false;

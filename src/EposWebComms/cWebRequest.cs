@@ -5,7 +5,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Collections;
-using EposWebComms;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using System.Drawing;
@@ -564,7 +563,6 @@ namespace EposWebComms
 	                                    if (lSize > 0) {
                                             objFile = new cFileInfo();
                                             DateTime dtDate = StringToDate_USFormatString(szDate);
-                                            int iYear = dtDate.Year;
 
                                             objFile.m_dtDateTime = StringToTime(dtDate, szTime);
 
