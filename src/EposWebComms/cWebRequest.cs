@@ -2208,12 +2208,12 @@ namespace EposWebComms
 				if (iPos > -1) {
 					objRet.m_szError = objRet.m_szError.Replace("\n", "");
 					objRet.m_szError = objRet.m_szError.Replace("\r", "");
-                    string sz2 = Strings.Mid(objRet.m_szError, iPos + 7);
+                    string szBody = Strings.Mid(objRet.m_szError, iPos + 7);
                         
-                    iPos = sz2.IndexOf("</BODY>");
+                    iPos = szBody.IndexOf("</BODY>");
 
 					if (iPos > -1) {
-						objRet.m_szError = Strings.Mid(sz2, 1, iPos);
+						objRet.m_szError = Strings.Mid(szBody, 1, iPos);
 					}
 				} 
             }
@@ -2421,7 +2421,7 @@ namespace EposWebComms
             {
                 int iX;
                 string szTemp;
-                string szTemp2;
+                string szDivTag;
                 int iPosStart;
                 int iPos;
 
@@ -2448,18 +2448,18 @@ namespace EposWebComms
                 iPosStart = szTemp.IndexOf("<div");
 
                 if (iPosStart > -1) {
-                    szTemp2 = string.Empty;
+                    szDivTag = string.Empty;
 
                     for(iPos = iPosStart; iPos < szTemp.Length; iPos++) {
-                        szTemp2 = szTemp2 + szTemp[iPos];
+                        szDivTag = szDivTag + szTemp[iPos];
 
                         if (szTemp[iPos] == '>') {
                             break;
                         }
                     }
 
-                    if (szTemp2.Length > 0) {
-                        szTemp = szTemp.Replace(szTemp2, "\x3");
+                    if (szDivTag.Length > 0) {
+                        szTemp = szTemp.Replace(szDivTag, "\x3");
                     }
                 }
 
