@@ -2203,11 +2203,11 @@ namespace EposWebComms
             objRet.m_dSeconds = GetDuration(dtStart);
 
             if (objRet.m_szError != null && objRet.m_szError.Length > 0) {
-               int iPos = objRet.m_szError.Replace("\n", "").Replace("\r", "").IndexOf("<BODY>");
+               string szFlat = objRet.m_szError.Replace("\n", "").Replace("\r", "");
+               int iPos = szFlat.IndexOf("<BODY>");
 
 				if (iPos > -1) {
-					objRet.m_szError = objRet.m_szError.Replace("\n", "");
-					objRet.m_szError = objRet.m_szError.Replace("\r", "");
+					objRet.m_szError = szFlat;
                     string szBody = Strings.Mid(objRet.m_szError, iPos + 7);
                         
                     iPos = szBody.IndexOf("</BODY>");
